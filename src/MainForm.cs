@@ -382,6 +382,16 @@ namespace RegneRedo
 			this.Activate();
 		}
 
+		private void MainForm_MouseDown(object sender, System.Windows.Forms.MouseEventArgs e)
+		{
+			if (e.Button == MouseButtons.Left)
+			{
+				Point newPoint = new Point(e.X, e.Y);
+				prePoint = ((Control)sender).PointToScreen(newPoint);
+				mouseDown = true;
+			}
+		}
+
 		private void MainForm_MouseMove(object sender, System.Windows.Forms.MouseEventArgs e)
 		{
 			if (mouseDown)

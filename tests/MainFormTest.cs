@@ -22,6 +22,8 @@ namespace RegneRedo
 		private string regne;
 		private MainForm form;
 		private List<string> dialogs;
+		private Queue<object> replies;
+		private System.Windows.Forms.Timer answering;
 
 		[SetUp]
 		public void SetUp()
@@ -34,11 +36,17 @@ namespace RegneRedo
 			Directory.SetCurrentDirectory(dir);
 			Alive(0);
 			dialogs = new List<string>();
+			replies = new Queue<object>();
+			answering = new System.Windows.Forms.Timer();
+			answering.Interval = 100;
+			answering.Tick += AnswerDialogs;
+			answering.Start();
 		}
 
 		[TearDown]
 		public void TearDown()
 		{
+			answering.Dispose();
 			form.Dispose();
 			foreach (Process process in Process.GetProcessesByName("nsmsgs"))
 			{
@@ -80,33 +88,30 @@ namespace RegneRedo
 			typeof(Form).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance, null, new Type[] { e.GetType() }, null).Invoke(form, new object[] { e });
 		}
 
-		/// 次に開くモーダル ダイアログに順に答えます: DialogResult はそのまま、文字列はフォルダを選んで OK。
-		private void Answer(params object[] replies)
+		/// 開いたモーダル ダイアログに順に答えます: DialogResult はそのまま、文字列はフォルダを選んで OK、尽きたら Cancel。
+		private void AnswerDialogs(object sender, EventArgs e)
 		{
-			int next = 0;
-			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
-			timer.Interval = 100;
-			timer.Tick += delegate
+			foreach (Form dialog in new ArrayList(Application.OpenForms))
 			{
-				foreach (Form dialog in new ArrayList(Application.OpenForms))
+				if (! dialog.Modal) continue;
+				dialogs.Add(dialog.Text);
+				object reply = replies.Count > 0 ? replies.Dequeue() : DialogResult.Cancel;
+				if (reply is string)
 				{
-					if (! dialog.Modal || next == replies.Length) continue;
-					dialogs.Add(dialog.Text);
-					object reply = replies[next++];
-					if (reply is string)
-					{
-						FieldInfo owner = dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance);
-						((FolderBrowserDialog)owner.GetValue(dialog)).SelectedPath = (string)reply;
-						((IButtonControl)dialog.AcceptButton).PerformClick();
-					}
-					else
-					{
-						dialog.DialogResult = (DialogResult)reply;
-					}
+					FieldInfo owner = dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance);
+					((FolderBrowserDialog)owner.GetValue(dialog)).SelectedPath = (string)reply;
+					((IButtonControl)dialog.AcceptButton).PerformClick();
 				}
-				if (next == replies.Length) timer.Dispose();
-			};
-			timer.Start();
+				else
+				{
+					dialog.DialogResult = (DialogResult)reply;
+				}
+			}
+		}
+
+		private void Answer(params object[] answers)
+		{
+			foreach (object answer in answers) replies.Enqueue(answer);
 		}
 
 		/// done が真になるまで、最長 ms ミリ秒メッセージを処理しながら待ちます。
@@ -149,7 +154,6 @@ namespace RegneRedo
 		{
 			File.Delete(regne + "/nsmsgs.exe");
 			Ini("");
-			Answer(DialogResult.Cancel, DialogResult.No);
 			Start();
 			Assert.AreEqual(2, dialogs.Count);
 			Assert.AreEqual("インストールフォルダではありません。", dialogs[1]);
@@ -235,7 +239,6 @@ namespace RegneRedo
 			File.WriteAllText("RegneRedo.log", "");
 			Start();
 			File.Delete("RegneRedo.log");
-			Answer(DialogResult.OK);
 			Menu("mnuOpenLog").PerformClick();
 			Assert.AreEqual(new string[] { "ログファイル オープンエラー" }, dialogs.ToArray());
 			Assert.IsFalse(Menu("mnuOpenLog").Enabled);
@@ -244,13 +247,12 @@ namespace RegneRedo
 		[Test]
 		public void OpenPathWithoutFolderWarnsAndDisables()
 		{
-			Answer(DialogResult.Cancel, DialogResult.No, DialogResult.OK);
 			Start();
 			Menu("mnuOpenPath").PerformClick();
 			Assert.AreEqual(3, dialogs.Count);
 			Assert.IsFalse(Menu("mnuOpenPath").Enabled);
 
-			Answer(regne, DialogResult.OK);
+			Answer(regne);
 			Menu("mnuSetPath").PerformClick();
 			Assert.IsTrue(Menu("mnuOpenPath").Enabled);
 			Directory.Delete(regne, true);
@@ -281,7 +283,6 @@ namespace RegneRedo
 		{
 			Ini("");
 			Start();
-			Answer(DialogResult.OK);
 			Call("OnDoubleClick", EventArgs.Empty);
 			Assert.AreEqual(new string[] { "infomation" }, dialogs.ToArray());
 		}

@@ -121,13 +121,18 @@ unsigned WritePrivateProfileString(const char *app, const char *key, const char 
 		text = calloc(1, 1);
 	at = find(text, app, key, &end);
 	f = fopen(path, "wb");
-	if (f && at)
+	if (!f)
+	{
+		free(text);
+		return 0;
+	}
+	if (at)
 		fprintf(f, "%.*s%s%s", (int)(at - text), text, value, end);
-	else if (f && end)
+	else if (end)
 		fprintf(f, "%.*s\n%s=%s%s", (int)(end - text), text, key, value, *end ? end : "\n");
-	else if (f)
+	else
 		fprintf(f, "%s%s[%s]\n%s=%s\n", text,
 			*text && text[strlen(text) - 1] != '\n' ? "\n" : "", app, key, value);
 	free(text);
-	return f && fclose(f) == 0;
+	return fclose(f) == 0;
 }

@@ -575,6 +575,8 @@ namespace RegneRedo
 							}
 						}
 					} while (requesting);
+
+					if (RegnePath.Length > 0) timer.Enabled = true;	// 選び直さなくても、前のインストール先で監視を続ける
 				}
 			} 
 			catch {}

@@ -215,6 +215,7 @@ namespace RegneRedo
 			Assert.AreEqual("インストールフォルダではありません。", dialogs[2]);
 			Assert.AreEqual(5, dialogs.Count);
 			StringAssert.Contains("RegnePath=" + other + "\n", File.ReadAllText("RegneRedo.ini"));
+			Assert.IsTrue(((System.Windows.Forms.Timer)Field("timer")).Enabled);
 		}
 
 		[Test]

@@ -349,21 +349,21 @@ namespace RegneRedo
 
 		private void MainForm_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e)
 		{
-			int o = 1;
-			if (e.Control) o = 5;
+			int step = 1;
+			if (e.Control) step = 5;
 			switch (e.KeyCode)
 			{
 				case Keys.NumPad4:	//Left
-					this.Left -= o;
+					this.Left -= step;
 					break;
 				case Keys.NumPad6:	//Right
-					this.Left += o;
+					this.Left += step;
 					break;
 				case Keys.NumPad8:	//Up
-					this.Top -= o;
+					this.Top -= step;
 					break;
 				case Keys.NumPad2:	//Down
-					this.Top += o;
+					this.Top += step;
 					break;
 			}
 		}

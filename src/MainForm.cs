@@ -592,8 +592,7 @@ namespace RegneRedo
 							true, // 追記
 							System.Text.Encoding.GetEncoding("Shift_JIS")))
 				{
-					string temp = now.ToString("yyyy/MM/dd hh:mm:ss\t") + eventText;
-					writer.WriteLine(temp);
+					writer.WriteLine(now.ToString("yyyy/MM/dd hh:mm:ss\t") + eventText);
 					writer.Close();
 				}
 

@@ -512,7 +512,7 @@ namespace RegneRedo
 						if (count > 3)
 						{
 							ExecRegne();
-							count = 0 - 5;
+							count = -5;
 							WriteLog("exec\tauto");
 						}
 					}

@@ -558,7 +558,6 @@ namespace RegneRedo
 							Directory.Exists(dialog.SelectedPath + INI_DIR) )
 						{
 							RegnePath = dialog.SelectedPath;
-							timer.Enabled = true;
 							WritePrivateProfileString(APP_NAME, "RegnePath", RegnePath, myini);
 						}
 						else
